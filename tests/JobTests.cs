@@ -70,10 +70,11 @@ public class JobTests
         Assert.True(Vector3.Dot(bus.forward, towardInterior * (1f / (float)Math.Sqrt(towardInterior.sqrMagnitude))) > .9999f);
         Assert.Equal(-(3.26f * bus.localScale.z + .12f), Vector3.Dot(scene.Round.shipDoorNode.position - bus.position, bus.forward), 3);
         var model = Factory.Microbus().SelectMany(p => p.Vertices).ToList();
+        Point min = new(model.Min(p => p.X), model.Min(p => p.Y), model.Min(p => p.Z)), max = new(model.Max(p => p.X), model.Max(p => p.Y), model.Max(p => p.Z));
         foreach (int sx in new[] { -1, 1 }) foreach (int sy in new[] { -1, 1 }) foreach (int sz in new[] { -1, 1 })
         {
             var corner = bus.InverseTransformPoint(interior.transform.TransformPoint(interior.center + Vector3.Scale(interior.size, new Vector3(sx, sy, sz)) * .5f));
-            Assert.InRange(corner.x, model.Min(p => p.X), model.Max(p => p.X)); Assert.InRange(corner.y, model.Min(p => p.Y), model.Max(p => p.Y)); Assert.InRange(corner.z, model.Min(p => p.Z), model.Max(p => p.Z));
+            Assert.InRange(corner.x, min.X, max.X); Assert.InRange(corner.y, min.Y, max.Y); Assert.InRange(corner.z, min.Z, max.Z);
         }
         Assert.True(scene.Hull.forceRenderingOff); Assert.True(Host.Child(scene.Ship, "ShipRoof").GetComponent<MeshRenderer>().forceRenderingOff);
         foreach (var renderer in new Renderer[] { scene.Catwalk, scene.PlayerBody.GetComponent<Renderer>(), scene.Item.GetComponent<Renderer>(), scene.Vehicle.leftWheelMesh, Host.Child(scene.Vehicle, "SteeringWheel").GetComponent<Renderer>() })

@@ -1,7 +1,9 @@
 // Stand-in for the Unity engine, which is not served: the vector, rotation, bounds and colour math
 // that the plugin calls, with the engine's conventions (degrees; Euler applies z, then x, then y).
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -27,6 +29,7 @@ namespace UnityEngine
 
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+        internal static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a - b).sqrMagnitude);
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         internal static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -87,6 +90,13 @@ namespace UnityEngine
 
         /// <summary>Grows the size by amount on every axis.</summary>
         public void Expand(float amount) => extents += new Vector3(amount, amount, amount) * .5f;
+        /// <summary>The smallest box around the points; there must be at least one.</summary>
+        internal static Bounds Around(IEnumerable<Vector3> points)
+        {
+            Vector3 min = points.Aggregate(Vector3.Min), max = points.Aggregate(Vector3.Max);
+            return new Bounds((min + max) * .5f, max - min);
+        }
+
         public bool Contains(Vector3 point) => Math.Abs(point.x - center.x) <= extents.x && Math.Abs(point.y - center.y) <= extents.y && Math.Abs(point.z - center.z) <= extents.z;
     }
 

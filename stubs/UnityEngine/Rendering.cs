@@ -43,13 +43,7 @@ namespace UnityEngine
             normals = sums.Select(n => n.sqrMagnitude > 0 ? n.normalized : Vector3.zero).ToArray();
         }
 
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = default; return; }
-            Vector3 min = vertices[0], max = vertices[0];
-            foreach (var v in vertices) { min = -Vector3.Max(-min, -v); max = Vector3.Max(max, v); }
-            bounds = new Bounds((min + max) * .5f, max - min);
-        }
+        public void RecalculateBounds() => bounds = vertices.Length == 0 ? default : Bounds.Around(vertices);
     }
 
     public sealed class Shader : Object
@@ -94,8 +88,7 @@ namespace UnityEngine
                 var corners = new List<Vector3>();
                 foreach (int sx in new[] { -1, 1 }) foreach (int sy in new[] { -1, 1 }) foreach (int sz in new[] { -1, 1 })
                     corners.Add(transform.TransformPoint(center + Vector3.Scale(size, new Vector3(sx, sy, sz)) * .5f));
-                var max = corners.Aggregate(Vector3.Max); var min = -corners.Select(c => -c).Aggregate(Vector3.Max);
-                return new Bounds((min + max) * .5f, max - min);
+                return Bounds.Around(corners);
             }
         }
     }
