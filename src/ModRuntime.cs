@@ -56,7 +56,10 @@ internal sealed class ModRuntime
         try
         {
             // Destroyed transforms are dropped, so a respawned vehicle or ship gets a new skin.
-            mounted.RemoveWhere(t=>!t);
+            // Meshes, roots and stored originals of skins that are gone (destroyed with their vehicle, or
+            // a failed build) are released too, so memory does not grow with each mount.
+            mounted.RemoveWhere(t=>!t);roots.RemoveAll(r=>!r);foreach(var r in originals.Keys.Where(r=>!r).ToList())originals.Remove(r);
+            var used=new HashSet<Mesh>(roots.SelectMany(r=>r.transform.GetComponentsInChildren<MeshFilter>(true)).Select(f=>f.sharedMesh));meshes.RemoveAll(m=>{if(used.Contains(m))return false;if(m)UnityEngine.Object.Destroy(m);return true;});
             if(mirage.Value) foreach(var vehicle in UnityEngine.Object.FindObjectsOfType<VehicleController>()) if(!mounted.Contains(vehicle.transform)) MakeMirage(vehicle);
             var round=StartOfRound.Instance;if(bus.Value&&round&&round.shipInnerRoomBounds&&!mounted.Contains(round.shipInnerRoomBounds.transform))MakeBus(round.shipInnerRoomBounds.transform,round.shipInnerRoomBounds);
         }
