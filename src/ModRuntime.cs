@@ -34,7 +34,7 @@ internal sealed class ModRuntime
         carOffset=Config.Bind("Mirage","Posicion",new Vector3(0f,0f,0f));carScale=Config.Bind("Mirage","Escala",Vector3.one);carYaw=Config.Bind("Mirage","GiroY",0f);
         busOffset=Config.Bind("Ruta3","PosicionRespectoAlCentroInterior",new Vector3(0f,0f,0f)); busSize=Config.Bind("Ruta3","Tamano",new Vector3(5.5f,4.2f,11f),"Grande para envolver el interior original. X ancho, Y alto, Z largo."); busYaw=Config.Bind("Ruta3","GiroY",0f);
 
-        foreach(var pair in DordeTix.Models.Factory.Colors) if(ColorUtility.TryParseHtmlString(pair.Value,out Color color)){var material=Mat(color,pair.Key=="cyan"||pair.Key=="pink");if(material.HasProperty("_Metallic"))material.SetFloat("_Metallic",pair.Key=="chrome"?.82f:pair.Key=="aqua"?.16f:0);if(material.HasProperty("_Smoothness"))material.SetFloat("_Smoothness",pair.Key=="chrome"?.75f:pair.Key=="glass"||pair.Key=="lens"?.83f:pair.Key=="aqua"?.58f:pair.Key=="white"?.5f:.3f);palette.Add(pair.Key,material);}
+        foreach(var pair in Factory.Colors) if(ColorUtility.TryParseHtmlString(pair.Value,out Color color)){var material=Mat(color,pair.Key=="cyan"||pair.Key=="pink");if(material.HasProperty("_Metallic"))material.SetFloat("_Metallic",pair.Key=="chrome"?.82f:pair.Key=="aqua"?.16f:0);if(material.HasProperty("_Smoothness"))material.SetFloat("_Smoothness",pair.Key=="chrome"?.75f:pair.Key=="glass"||pair.Key=="lens"?.83f:pair.Key=="aqua"?.58f:pair.Key=="white"?.5f:.3f);palette.Add(pair.Key,material);}
         // Exactly two patches are expected. Any other count aborts startup, which runs Shutdown
         // through Start's catch.
         hooks=new Harmony("sv.melretro.dordetix");hooks.Patch(AccessTools.Method(typeof(StartOfRound),"Update"),postfix:new HarmonyMethod(typeof(RoundTick),nameof(RoundTick.Postfix)));hooks.Patch(AccessTools.Method(typeof(VehicleController),"Update"),postfix:new HarmonyMethod(typeof(VehicleTick),nameof(VehicleTick.Postfix)));var installed=hooks.GetPatchedMethods().Count();Logger.LogInfo("ALRETIA 0.6.4: metodos enganchados="+installed+"; sin rotulos; visibilidad por camara");if(installed!=2)throw new InvalidOperationException("Se esperaban 2 enganches; instalados="+installed);
@@ -203,7 +203,7 @@ internal sealed class ModRuntime
         }
         // Wheels are taken back out of the hidden list so they stay visible. The vehicle is marked
         // as mounted only on success, so a failed build is retried at the next scan.
-        foreach(var renderer in new[]{(Renderer)v.leftWheelMesh,v.rightWheelMesh,v.backLeftWheelMesh,v.backRightWheelMesh}) if(renderer)visual.Originals.Remove(renderer);visuals.Add(visual);parent.gameObject.SetActive(true);mounted.Add(v.transform);ApplyDefaultVisibility();Logger.LogInfo("MONTAJE OK: Mirage 0.6.4; sin rotulos; piezas originales ocultas desde fuera="+visual.Originals.Count);Logger.LogInfo("Mallas originales Mirage: "+string.Join(", ",visual.Originals.Select(o=>o.name)));
+        foreach(var renderer in new[]{v.leftWheelMesh,v.rightWheelMesh,v.backLeftWheelMesh,v.backRightWheelMesh}) if(renderer)visual.Originals.Remove(renderer);visuals.Add(visual);parent.gameObject.SetActive(true);mounted.Add(v.transform);ApplyDefaultVisibility();Logger.LogInfo("MONTAJE OK: Mirage 0.6.4; sin rotulos; piezas originales ocultas desde fuera="+visual.Originals.Count);Logger.LogInfo("Mallas originales Mirage: "+string.Join(", ",visual.Originals.Select(o=>o.name)));
         }catch{
             if(parent){roots.Remove(parent.gameObject);UnityEngine.Object.Destroy(parent.gameObject);}
             // On failure, only the three body meshes have their stored visibility put back and
@@ -216,11 +216,11 @@ internal sealed class ModRuntime
     {
         Transform parent=null;
         try{
-        // Configured size is clamped to X 3–20, Y 3–15 and Z 6–35. Line 169 can still grow it past
-        // these limits.
+        // Configured size is clamped to X 3–20, Y 3–15 and Z 6–35. Fitting the interior below can
+        // still grow it past these limits.
         Vector3 wanted=busSize.Value;wanted=new Vector3(Mathf.Clamp(wanted.x,3,20),Mathf.Clamp(wanted.y,3,15),Mathf.Clamp(wanted.z,6,35));
-        // The root has no parent, so it does not inherit the anchor's scale. Line 181 stores its
-        // pose relative to the anchor, and FollowVisuals copies only position and rotation each
+        // The root has no parent, so it does not inherit the anchor's scale. Its VisualMount stores
+        // its pose relative to the anchor, and FollowVisuals copies only position and rotation each
         // frame.
         parent=Root("Ruta3_Microbus",null);parent.gameObject.SetActive(false);
         var round=StartOfRound.Instance;
