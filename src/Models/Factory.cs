@@ -146,12 +146,12 @@ public static class Factory
         for (int i = 0; i < 32; i++)
         {
             double a = i * Math.PI / 16, b = (i + 1) * Math.PI / 16;
-            // The variable names are swapped here. The ring runs from 0.59 to 0.66 of the radius,
-            // a thin band just outside the 0.6-radius spoke tips.
-            float inner = radius * .66f, outerR = radius * .59f;
+            // The ring runs from 0.59 to 0.66 of the radius, a thin band just outside the 0.6-radius
+            // spoke tips.
+            float outerRadius = radius * .66f, innerRadius = radius * .59f;
             float face = outer + s * .007f;
-            var p = new[] { P(face, y + outerR * (float)Math.Cos(a), z + outerR * (float)Math.Sin(a)), P(face, y + inner * (float)Math.Cos(a), z + inner * (float)Math.Sin(a)),
-                P(face, y + inner * (float)Math.Cos(b), z + inner * (float)Math.Sin(b)), P(face, y + outerR * (float)Math.Cos(b), z + outerR * (float)Math.Sin(b)) };
+            var p = new[] { P(face, y + innerRadius * (float)Math.Cos(a), z + innerRadius * (float)Math.Sin(a)), P(face, y + outerRadius * (float)Math.Cos(a), z + outerRadius * (float)Math.Sin(a)),
+                P(face, y + outerRadius * (float)Math.Cos(b), z + outerRadius * (float)Math.Sin(b)), P(face, y + innerRadius * (float)Math.Cos(b), z + innerRadius * (float)Math.Sin(b)) };
             if (s > 0) rim.Quad(p[0], p[1], p[2], p[3]); else rim.Quad(p[3], p[2], p[1], p[0]);
         }
         int spokeCount = coach ? 8 : 7;
@@ -366,7 +366,7 @@ public static class Factory
             for (int r = 0; r < subdivisions; r++)
                 for (int c = 0; c < subdivisions - r; c++)
                 {
-                    float u = r / 7f, v = c / 7f, step = 1f / 7f;
+                    float u = r / (float)subdivisions, v = c / (float)subdivisions, step = 1f / subdivisions;
                     emit(at(u, v), at(u + step, v), at(u, v + step));
                     if (r + c < subdivisions - 1) emit(at(u + step, v), at(u + step, v + step), at(u, v + step));
                 }
@@ -643,16 +643,16 @@ public static class Factory
 
         Hull(parts, "WindowShell", "glass", new[] { new[] { 3.22f, .89f, 1.43f, .875f, 1.49f }, new[] { 3.12f, .93f, 1.36f, .91f, 2.13f },
             new[] { 2.98f, .98f, 1.3f, .95f, 2.4f }, new[] { 2.62f, 1.04f, 1.3f, .975f, 2.41f }, new[] { -3.2f, .995f, 1.3f, .96f, 2.41f } }, true);
-        var ac = new List<Point[]>();
+        var roof = new List<Point[]>();
         for (int i = 0; i <= 80; i++)
         {
             float z = 3f - i * 6.2f / 80, w = Curve(z, new[] { new[] { 3f, .945f }, new[] { 2.8f, .99f }, new[] { -2.85f, .98f }, new[] { -3.2f, .95f } }),
                 y = Curve(z, new[] { new[] { 3f, 2.4f }, new[] { 2.8f, 2.47f }, new[] { -2.85f, 2.47f }, new[] { -3.2f, 2.43f } });
             var ring = new List<Point> { P(-w, y - .012f, z), P(w, y - .012f, z) };
             for (int j = 0; j <= 24; j++) { float x = 1 - j * 2f / 24; ring.Add(P(w * x, y + .19f * (float)Math.Sqrt(Math.Max(0, 1 - x*x)), z)); }
-            ac.Add(ring.ToArray());
+            roof.Add(ring.ToArray());
         }
-        Loft(parts, "Roof", "white", ac, true);
+        Loft(parts, "Roof", "white", roof, true);
 
         // Front details follow the curved nose; window frames lift to the shoulder.
         foreach (Part part in parts)
@@ -750,25 +750,25 @@ public static class Factory
         for (int i = 0; i < 16; i++)
         {
             double a = i * Math.PI / 8, b = (i + 1) * Math.PI / 8;
-            float sa = y + radius * (float)Math.Cos(a), sb = z + radius * (float)Math.Sin(a), sc = y + radius * (float)Math.Cos(b), sd = z + radius * (float)Math.Sin(b);
-            tire.Quad(P(x - width/2,sa,sb), P(x + width/2,sa,sb), P(x + width/2,sc,sd), P(x - width/2,sc,sd));
+            float ya = y + radius * (float)Math.Cos(a), za = z + radius * (float)Math.Sin(a), yb = y + radius * (float)Math.Cos(b), zb = z + radius * (float)Math.Sin(b);
+            tire.Quad(P(x - width/2,ya,za), P(x + width/2,ya,za), P(x + width/2,yb,zb), P(x - width/2,yb,zb));
             foreach (int side in new[] { -1, 1 })
             {
                 float face = x + side * width/2;
                 int start = tire.Vertices.Count;
-                tire.Vertices.AddRange(new[] { P(face,y,z), P(face,sa,sb), P(face,sc,sd) });
+                tire.Vertices.AddRange(new[] { P(face,y,z), P(face,ya,za), P(face,yb,zb) });
                 tire.Triangles.AddRange(side>0 ? new[]{start,start+1,start+2} : new[]{start,start+2,start+1});
             }
         }
         var rim = New(parts, "Alloy", "chrome", true);
-        float face3 = x + s * (width/2 + .002f);
+        float rimFace = x + s * (width/2 + .002f);
         float alloyRadius = radius * .62f;
         for (int i = 0; i < 12; i++)
         {
             double a = i * Math.PI / 6, b = (i + 1) * Math.PI / 6;
             int start = rim.Vertices.Count;
-            rim.Vertices.AddRange(new[] { P(face3,y,z), P(face3,y+alloyRadius*(float)Math.Cos(a),z+alloyRadius*(float)Math.Sin(a)),
-                P(face3,y+alloyRadius*(float)Math.Cos(b),z+alloyRadius*(float)Math.Sin(b)) });
+            rim.Vertices.AddRange(new[] { P(rimFace,y,z), P(rimFace,y+alloyRadius*(float)Math.Cos(a),z+alloyRadius*(float)Math.Sin(a)),
+                P(rimFace,y+alloyRadius*(float)Math.Cos(b),z+alloyRadius*(float)Math.Sin(b)) });
             rim.Triangles.AddRange(s>0 ? new[]{start,start+1,start+2} : new[]{start,start+2,start+1});
         }
     }
@@ -902,10 +902,8 @@ public static class Factory
 
     private static void FinishMirage(List<Part> parts)
     {
-        int[] sides = { -1, 1 };
-        for (int a = 0; a < sides.Length; a++)
+        foreach (int side in new[] { -1, 1 })
         {
-            int side = sides[a];
             // Painted C-pillar insert over the rear side glass.
             SurfaceBand(parts, "PaintedCPillar", "aqua", (t,v) =>
             {
@@ -953,10 +951,8 @@ public static class Factory
         // One louvred roof band replaces the separate A/C slats.
         parts.RemoveAll(p => p.Name == "ACSlat");
         for (int i = 0;i<5;i++) Tube(parts, "ACIntakeSlat", "rubber", P(-.27f,2.665f+i*.017f,.453f), P(.27f,2.665f+i*.017f,.453f), .004f);
-        int[] sides = { -1, 1 };
-        for (int a = 0; a < sides.Length; a++)
+        foreach (int side in new[] { -1, 1 })
         {
-            int side = sides[a];
             for (int i = 0;i<6;i++)
             {
                 float c=-2.94f+i*.8f;
@@ -967,18 +963,17 @@ public static class Factory
             // Paint bands are planted into the white shell and kept above the wheel arches.
             for (int pass=0; pass<3; pass++)
             {
-                int p = pass;
-                SurfaceBand(parts, "FlamePaint", p==1 ? "purple" : "blue", (t,v) =>
+                SurfaceBand(parts, "FlamePaint", pass==1 ? "purple" : "blue", (t,v) =>
                 {
                     // The three passes start further forward and run shorter: z spans 3.8, 3.37
                     // and 2.94.
-                    float z = -2.7f + p * .62f + t * (3.8f - p * .43f);
-                    float centreLine = .91f + .18f * (float)Math.Sin(t * 3.5f + p * .65f);
+                    float z = -2.7f + pass * .62f + t * (3.8f - pass * .43f);
+                    float centreLine = .91f + .18f * (float)Math.Sin(t * 3.5f + pass * .65f);
                     float amp = .13f * (1f - t) * (float)Math.Sin(Math.PI * t) + .002f;
                     // The band centre is lifted over the wheel arches, so the paint never dips
                     // into an arch.
                     float beltBerth = Math.Max(centreLine, Arch(z,.43f,.46f,.5f,2.01f,-1.96f) + amp*.5f + .025f);
-                    return CoachSide(side, beltBerth + (v-.5f)*amp, z, .024f + p*.003f);
+                    return CoachSide(side, beltBerth + (v-.5f)*amp, z, .024f + pass*.003f);
                 }, 40);
             }
             // Lower moulding and amber side markers on the body.
