@@ -424,10 +424,10 @@ public static class Factory
     /// </summary>
     private static Point SideGlass(int side, float t, float z)
     {
-        float belt = Curve(z, new[] { new[] { .81f, .77f }, new[] { .3f, .785f }, new[] { -1f, .78f }, new[] { -1.57f, .735f } });
-        float belly = 1.02f; float wall = RoofY(z); float centre = RoofW(z);
-        float width = belt + (centre - belt) * t + .012f * (float)Math.Sin(t * Math.PI);
-        return P(side * width, belly + (wall - belly) * t, z);
+        float beltWidth = Curve(z, new[] { new[] { .81f, .77f }, new[] { .3f, .785f }, new[] { -1f, .78f }, new[] { -1.57f, .735f } });
+        float beltY = 1.02f; float roofY = RoofY(z); float roofWidth = RoofW(z);
+        float width = beltWidth + (roofWidth - beltWidth) * t + .012f * (float)Math.Sin(t * Math.PI);
+        return P(side * width, beltY + (roofY - beltY) * t, z);
     }
 
     private static void NewCarShell(List<Part> parts)
@@ -459,8 +459,8 @@ public static class Factory
             float z = .81f - i * 2.38f / 70f;
             var ring = new List<Point> { SideGlass(-1, 0, z), SideGlass(1, 0, z) };
             foreach (float t in new[] { .12f, .35f, .6f, .82f, 1f }) ring.Add(SideGlass(1, t, z));
-            float width = RoofW(z), wall = RoofY(z);
-            foreach (float u in new[] { .8f, .6f, .35f, 0f, -.35f, -.6f, -.8f }) ring.Add(P(width * u, wall + .055f * (1 - u * u), z));
+            float width = RoofW(z), roofY = RoofY(z);
+            foreach (float u in new[] { .8f, .6f, .35f, 0f, -.35f, -.6f, -.8f }) ring.Add(P(width * u, roofY + .055f * (1 - u * u), z));
             foreach (float t in new[] { 1f, .82f, .6f, .35f, .12f }) ring.Add(SideGlass(-1, t, z));
             glass.Add(ring.ToArray());
         }
